@@ -287,25 +287,15 @@ public static partial class CsvProcessor
     public static string adder<a>(int i1, int i2, a _arg1, string[] ar)
     {
         int firstValue = 0;
-        var first = Tuple.Create(int.TryParse(ar[i1], out firstValue), firstValue);
+        bool firstParsed = int.TryParse(ar[i1], out firstValue);
         int secondValue = 0;
-        var second = Tuple.Create(int.TryParse(ar[i2], out secondValue), secondValue);
-        if (first.Item1)
+        bool secondParsed = int.TryParse(ar[i2], out secondValue);
+        if (firstParsed)
         {
-            if (second.Item1)
+            if (secondParsed)
             {
-                int sum = first.Item2 + second.Item2;
-                object obj = sum;
-                IFormattable formattable = obj as IFormattable;
-                if (formattable != null)
-                {
-                    return formattable.ToString(null, CultureInfo.InvariantCulture);
-                }
-                if (obj == null)
-                {
-                    return "";
-                }
-                return obj.ToString();
+                int sum = firstValue + secondValue;
+                return sum.ToString(null, CultureInfo.InvariantCulture);
             }
             return ExtraTopLevelOperators.PrintFormatToStringThenFail<FSharpFunc<string, string>, string>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("数値に変換できない値があります(%s)")).Invoke(ar[i2]);
         }

@@ -196,17 +196,11 @@ public static partial class CsvProcessor
 
         public override string Invoke(string x)
         {
-            object value = x;
-            if (value == null)
+            if (x == null)
             {
                 return "";
             }
-            IFormattable formattable = value as IFormattable;
-            if (formattable != null)
-            {
-                return formattable.ToString(null, CultureInfo.InvariantCulture);
-            }
-            return value.ToString();
+            return x;
         }
     }
 

@@ -89,7 +89,6 @@ public static partial class CsvProcessor
             this.pc = 3;
             LanguagePrimitives.IntrinsicFunctions.Dispose<StreamReader>(this.sr);
             this.sr = null;
-            this.pc = 3;
             this.current = null;
             return 0;
         }

@@ -268,7 +268,7 @@ public static partial class CsvProcessor
         return new CsvProcessor.CsvLineSequence(filename, null, null, 0, null);
     }
 
-    public static string null2Zero<a>(string value, a _arg1)
+    public static string null2Zero<a>(string value, a record)
     {
         if (!string.Equals(value, ""))
         {
@@ -277,7 +277,7 @@ public static partial class CsvProcessor
         return "0";
     }
 
-    public static string adder<a>(int i1, int i2, a _arg1, string[] ar)
+    public static string adder<a>(int i1, int i2, a value, string[] ar)
     {
         int firstValue = 0;
         bool firstParsed = int.TryParse(ar[i1], out firstValue);
